@@ -14,6 +14,14 @@ namespace BraroTec.PpkCpp.Cuda
             NativeMethods.lightCompensationEx(ptr, ptr2, null, (float)sigma, order, blackCompensation, averagedValue, strength, description);
         }
 
+        public unsafe void Gauss(CCudaMemObject src, CCudaMemObject dst, double sigma, int order, int width, int height, int bytecount)
+        {
+            CudaProcessDescription description = NativeMethods.GetDescription(width, height, bytecount);
+            void* ptr = src.Ptr();
+            void* ptr2 = dst.Ptr();
+            NativeMethods.gaussFilter(ptr, ptr2, (float)sigma, order, description);
+        }
+
         public unsafe void Usm(CCudaMemObject src, CCudaMemObject dst, double strength, double sigma, int width, int height, int bytecount)
         {
             CudaProcessDescription description = NativeMethods.GetDescription(width, height, bytecount);

@@ -23,6 +23,19 @@ namespace BraroTec.PpkCpp.Cuda
 
         private void Destroy()
         {
+            Release();
+        }
+
+        public unsafe bool MemAlloc(int size)
+        {
+            void* ptr;
+            if (NativeMethods.cudaMalloc(&ptr, (ulong)size) != 0)
+            {
+                return false;
+            }
+            this.ptr = ptr;
+            memsize = size;
+            return true;
         }
 
         public unsafe void Release()

@@ -10,14 +10,25 @@ namespace BraroTec.PpkCpp.Cuda
             CudaProcessDescription description = NativeMethods.GetDescription(var.width, var.height, var.variableByteSize);
             void* ptr = src.Ptr();
             void* ptr2 = dst.Ptr();
+            NativeMethods.lutFilter(ptr, ptr2, lut, description);
         }
 
-        public void Gauss(CCudaMemObject src, CCudaMemObject dst, CCudaMemObject tmp, float sigma, int order, ProcessDescriptor var)
+        public unsafe void Gauss(CCudaMemObject src, CCudaMemObject dst, CCudaMemObject tmp, float sigma, int order, ProcessDescriptor var)
         {
+            CudaProcessDescription description = NativeMethods.GetDescription(var.width, var.height, var.variableByteSize);
+            void* ptr = src.Ptr();
+            void* ptr2 = dst.Ptr();
+            NativeMethods.gaussFilter(ptr, ptr2, sigma, order, description);
         }
 
-        public void Usm(CCudaMemObject src, CCudaMemObject dst, CCudaMemObject tmp, float sigma, float strength, ProcessDescriptor var)
+        public unsafe void Usm(CCudaMemObject src, CCudaMemObject dst, CCudaMemObject tmp, float sigma, float strength, ProcessDescriptor var)
         {
+            CudaProcessDescription description = NativeMethods.GetDescription(var.width, var.height, var.variableByteSize);
+            void* ptr = src.Ptr();
+            void* ptr2 = dst.Ptr();
+            void* ptr3 = tmp.Ptr();
+            NativeMethods.gaussFilter(ptr, ptr3, sigma, 0, description);
+            NativeMethods.usmFilter(ptr, ptr2, ptr3, strength, description);
         }
 
         public unsafe void SaltAndPepper(CCudaMemObject src, CCudaMemObject dst, ProcessDescriptor var, float Strength, int BlockRadius, float SigmaBrigthness)
@@ -76,8 +87,12 @@ namespace BraroTec.PpkCpp.Cuda
             NativeMethods.nlm2Filter(ptr, ptr2, Strength, BlockRadius, WindowRadius, SigmaBrigthness, WeightCountThreshold, WeightThreshold, description);
         }
 
-        public void BilateralNLM(CCudaMemObject src, CCudaMemObject dst, ProcessDescriptor var, float Strength, int BlockRadius, int WindowRadius, float SigmaBrigthness, float WeightCountThreshold, float WeightThreshold, int KernelSize, float SigmaBilateralBrigthness, float PreFilterSigma, float GradientBlurSigma, float BiNlmGradientThreshold)
+        public unsafe void BilateralNLM(CCudaMemObject src, CCudaMemObject dst, ProcessDescriptor var, float Strength, int BlockRadius, int WindowRadius, float SigmaBrigthness, float WeightCountThreshold, float WeightThreshold, int KernelSize, float SigmaBilateralBrigthness, float PreFilterSigma, float GradientBlurSigma, float BiNlmGradientThreshold)
         {
+            CudaProcessDescription description = NativeMethods.GetDescription(var.width, var.height, var.variableByteSize);
+            void* ptr = src.Ptr();
+            void* ptr2 = dst.Ptr();
+            NativeMethods.bilateralNlmFilter(ptr, ptr2, Strength, BlockRadius, WindowRadius, SigmaBrigthness, WeightCountThreshold, WeightThreshold, KernelSize, SigmaBilateralBrigthness, PreFilterSigma, GradientBlurSigma, BiNlmGradientThreshold, description);
         }
 
         public unsafe void LocallyCombined(CCudaMemObject src, CCudaMemObject dst, ProcessDescriptor var, float Strength, int PreMedianSize, float PreGaussSigma, float ThresholdFlat, float ThresholdEdge, int MedianSize, int KernelSize, int WindowRadius, float SigmaBrigthness, float WeightCountThreshold, float WeightThreshold)

@@ -4,5 +4,9 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Size = 36), UnsafeValueType, NativeCppClass]
 internal struct CudaProcessDescription
 {
-    private int data;
+    internal int width;
+
+    internal int height;
+
+    internal int byteSize;
 }

@@ -1,0 +1,6 @@
+public enum CUDA_VAR
+{
+    CUDA_BYTE,
+    CUDA_WORD,
+    CUDA_FLOAT
+}
