@@ -45,5 +45,13 @@ namespace PpkCpp.Cuda.Tests
             new CCudaMemObject().CopyCuda2Cuda(dst);
             Assert.Equal(new byte[] { 9, 8 }, Device.Download<byte>(dst));
         }
+
+        [Fact]
+        public void DevicePropertiesMayBeDisposedTwice()
+        {
+            cudaDeviceProp prop = new cudaDeviceProp();
+            prop.Dispose();
+            prop.Dispose();
+        }
     }
 }

@@ -70,6 +70,10 @@ namespace BraroTec.PpkCpp.Cuda
             NativeMethods.delete(maxThreadsDim, (ulong)4L);
             NativeMethods.delete(maxGridSize, (ulong)4L);
             NativeMethods.delete(__cudaReserved, (ulong)4L);
+            name = null;
+            maxThreadsDim = null;
+            maxGridSize = null;
+            __cudaReserved = null;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
