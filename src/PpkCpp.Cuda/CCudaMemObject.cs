@@ -17,7 +17,7 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe CCudaMemObject()
         {
-            ptr = (void*)0L;
+            ptr = null;
             memsize = 0;
         }
 
@@ -40,7 +40,6 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe void Release()
         {
-            void* ptr = this.ptr;
             if (ptr != null && memsize != 0)
             {
                 NativeMethods.cudaFree(ptr);
@@ -60,7 +59,6 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe void CopyHost2Cuda(void* src)
         {
-            void* ptr = this.ptr;
             if (ptr != null)
             {
                 NativeMethods.cudaMemcpy(ptr, src, (ulong)memsize, cudaMemcpyKind.cudaMemcpyHostToDevice);
@@ -69,7 +67,6 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe void CopyCuda2Host(void* dst)
         {
-            void* ptr = this.ptr;
             if (ptr != null)
             {
                 NativeMethods.cudaMemcpy(dst, ptr, (ulong)memsize, cudaMemcpyKind.cudaMemcpyDeviceToHost);
@@ -78,16 +75,14 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe void CopyCuda2Cuda(CCudaMemObject dst)
         {
-            void* ptr = this.ptr;
             if (ptr != null)
             {
-                void* ptr2 = ptr;
-                void* ptr3 = dst.Ptr();
+                void* ptr2 = dst.Ptr();
                 CUDA_VAR pixelFormat = PixelFormat;
                 CUDA_VAR pixelFormat2 = dst.PixelFormat;
                 if (pixelFormat == pixelFormat2)
                 {
-                    NativeMethods.cudaMemcpy(ptr3, ptr2, (ulong)memsize, cudaMemcpyKind.cudaMemcpyDeviceToDevice);
+                    NativeMethods.cudaMemcpy(ptr2, ptr, (ulong)memsize, cudaMemcpyKind.cudaMemcpyDeviceToDevice);
                 }
                 else
                 {
@@ -96,31 +91,31 @@ namespace BraroTec.PpkCpp.Cuda
                         case CUDA_VAR.CUDA_BYTE:
                             if (pixelFormat == CUDA_VAR.CUDA_WORD)
                             {
-                                NativeMethods.cuda_CopyWord2Byte((ushort*)ptr2, (byte*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyWord2Byte((ushort*)ptr, (byte*)ptr2, PixelLength);
                             }
                             else if (pixelFormat == CUDA_VAR.CUDA_FLOAT)
                             {
-                                NativeMethods.cuda_CopyFloat2Byte((float*)ptr2, (byte*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyFloat2Byte((float*)ptr, (byte*)ptr2, PixelLength);
                             }
                             break;
                         case CUDA_VAR.CUDA_WORD:
                             if (pixelFormat == CUDA_VAR.CUDA_BYTE)
                             {
-                                NativeMethods.cuda_CopyByte2Word((byte*)ptr2, (ushort*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyByte2Word((byte*)ptr, (ushort*)ptr2, PixelLength);
                             }
                             else if (pixelFormat == CUDA_VAR.CUDA_FLOAT)
                             {
-                                NativeMethods.cuda_CopyFloat2Word((float*)ptr2, (ushort*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyFloat2Word((float*)ptr, (ushort*)ptr2, PixelLength);
                             }
                             break;
                         case CUDA_VAR.CUDA_FLOAT:
                             if (pixelFormat == CUDA_VAR.CUDA_BYTE)
                             {
-                                NativeMethods.cuda_CopyByte2Float((byte*)ptr2, (float*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyByte2Float((byte*)ptr, (float*)ptr2, PixelLength);
                             }
                             else if (pixelFormat == CUDA_VAR.CUDA_WORD)
                             {
-                                NativeMethods.cuda_CopyWord2Float((ushort*)ptr2, (float*)ptr3, PixelLength);
+                                NativeMethods.cuda_CopyWord2Float((ushort*)ptr, (float*)ptr2, PixelLength);
                             }
                             break;
                     }

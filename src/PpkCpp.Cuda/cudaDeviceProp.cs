@@ -58,18 +58,18 @@ namespace BraroTec.PpkCpp.Cuda
 
         public unsafe cudaDeviceProp()
         {
-            name = (byte*)(NativeMethods.AllocateBytes(256uL));
-            maxThreadsDim = (int*)(NativeMethods.AllocateBytes(12uL));
-            maxGridSize = (int*)(NativeMethods.AllocateBytes(12uL));
-            __cudaReserved = (int*)(NativeMethods.AllocateBytes(144uL));
+            name = (byte*)NativeMethods.AllocateBytes(256uL);
+            maxThreadsDim = (int*)NativeMethods.AllocateBytes(12uL);
+            maxGridSize = (int*)NativeMethods.AllocateBytes(12uL);
+            __cudaReserved = (int*)NativeMethods.AllocateBytes(144uL);
         }
 
         private unsafe void FreeArrays()
         {
-            NativeMethods.delete(name, (ulong)1L);
-            NativeMethods.delete(maxThreadsDim, (ulong)4L);
-            NativeMethods.delete(maxGridSize, (ulong)4L);
-            NativeMethods.delete(__cudaReserved, (ulong)4L);
+            NativeMethods.delete(name, 1uL);
+            NativeMethods.delete(maxThreadsDim, 4uL);
+            NativeMethods.delete(maxGridSize, 4uL);
+            NativeMethods.delete(__cudaReserved, 4uL);
             name = null;
             maxThreadsDim = null;
             maxGridSize = null;
