@@ -7,11 +7,11 @@ namespace BraroTec.PpkCpp.Cuda
     {
         private int iAlignUp(int a, int b)
         {
-            int num = a % b;
+            int remainder = a % b;
             int result;
-            if (num != 0)
+            if (remainder != 0)
             {
-                result = a - num + b;
+                result = a - remainder + b;
             }
             else
             {
